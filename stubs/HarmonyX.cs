@@ -1,0 +1,8 @@
+// Stand-in for the one HarmonyX member the plug-in calls that Lib.Harmony lacks.
+namespace HarmonyLib
+{
+    public static class HarmonyXExtensions
+    {
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}
