@@ -44,6 +44,7 @@ namespace Empress.HostSwap
         private string newHostName = string.Empty;
         private bool swapActive;
         private float swapTimer;
+        private Coroutine _hostSwapRoutine;
 
         // Auto-sync management
         private bool _restoreAutoSync;
@@ -105,17 +106,19 @@ namespace Empress.HostSwap
                 ? $"Player {newMaster?.ActorNumber}"
                 : newMaster.NickName;
 
-            // Restarting the timer and clearing the captured position makes a swap during a
+            // Restarting the timer and restoring the captured position makes a swap during a
             // running banner start again from phase one.
             swapTimer = 0f;
             swapActive = true;
-            _basePosCaptured = false;
+            RestoreBigMessagePosition();
 
             Logger.LogInfo($"Master client switched to {newHostName} (Actor {newMaster?.ActorNumber}).");
 
             if (_autoReloadEnabled.Value)
             {
-                StartCoroutine(HostSwapRoutine(newMaster, _reloadDelaySeconds.Value));
+                // A newer switch replaces a reload still waiting for an earlier master.
+                if (_hostSwapRoutine != null) StopCoroutine(_hostSwapRoutine);
+                _hostSwapRoutine = StartCoroutine(HostSwapRoutine(newMaster, _reloadDelaySeconds.Value));
             }
             else
             {
@@ -184,6 +187,16 @@ namespace Empress.HostSwap
 
             // Any scene change ends the banner, and the next swap captures the position again.
             swapActive = false;
+            RestoreBigMessagePosition();
+        }
+
+        // Takes the offset back off, so the next swap captures the original position.
+        private void RestoreBigMessagePosition()
+        {
+            if (_basePosCaptured && BigMessageUI.instance != null)
+            {
+                BigMessageUI.instance.showPosition = _bigMsgBasePos;
+            }
             _basePosCaptured = false;
         }
 
@@ -243,11 +256,14 @@ namespace Empress.HostSwap
                         "New host: " + newHostName,
                         "Ok",
                         true);
+                    // The pop-up stays open until closed, so it is opened once and the swap ends.
+                    swapActive = false;
                 }
             }
             else
             {
                 swapActive = false;
+                RestoreBigMessagePosition();
             }
         }
     }

@@ -51,10 +51,13 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
 
         // Runs the routine to its first yield now; RunFrame steps it once a frame after that.
-        public void StartCoroutine(IEnumerator routine)
+        public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine.MoveNext()) routines.Add(routine);
+            return new Coroutine { routine = routine };
         }
+
+        public void StopCoroutine(Coroutine coroutine) => routines.Remove(coroutine.routine);
 
         internal void Call(string message) =>
             GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
@@ -67,6 +70,11 @@ namespace UnityEngine
             foreach (var behaviour in live.ToArray()) behaviour.Call("Update");
             foreach (var behaviour in live.ToArray()) behaviour.routines.RemoveAll(r => !r.MoveNext());
         }
+    }
+
+    public class Coroutine
+    {
+        internal IEnumerator routine;
     }
 
     public static class Time
